@@ -1,0 +1,12 @@
+namespace SolviVan.OAuthClientLibrary.Interfaces
+{
+    /// <summary>
+    /// Severity passed to the logging hooks, in increasing order.
+    /// </summary>
+    public enum LogLevel
+    {
+        Info,
+        Warning,
+        Error
+    }
+}

@@ -81,7 +81,7 @@ namespace SolviVan.OAuthClientLibrary
 
             // Only the native app redirect can be overridden; all other endpoints are always built
             // from BaseURI.
-            if (endpointType == EndpointType.NativeAppRedirect)
+            if (endpointType == EndpointType.RedirectURI)
             {
                 if (RedirectURIOverride != null)
                 {
@@ -102,15 +102,15 @@ namespace SolviVan.OAuthClientLibrary
         {
             switch (endpointType)
             {
-                case EndpointType.FirstAttemptStart:
+                case EndpointType.StartAuthorisationAttempt:
                     return "SSO/OAuthService/WebStartAuthorisationAttempt";
-                case EndpointType.NativeAppRedirect:
+                case EndpointType.RedirectURI:
                     return "oauth/native";
-                case EndpointType.GetClientCredentialEnd:
+                case EndpointType.GetClientCredential:
                     return "SSO/OAuthService/WebGetClientCredential";
-                // Start and end of the access token exchange share one path.
-                case EndpointType.GetAccessTokenStart:
-                case EndpointType.GetAccessTokenEnd:
+                // The code exchange and the refresh grant share one path.
+                case EndpointType.GetAccessToken:
+                case EndpointType.RefreshAccessToken:
                     return "SSO/OAuthService/WebGetAccessToken";
                 default:
                     // Any endpoint type not listed here throws.

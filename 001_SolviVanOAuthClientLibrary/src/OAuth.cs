@@ -175,7 +175,7 @@ namespace SolviVan.OAuthClientLibrary
                             var accessTokenRefreshResult = await _lowLevelAPI.RefreshAccessToken(
                                 httpClient: httpClient,
                                 cancellationToken: cancellationToken.Value,
-                                existingRefreshToken: refreshToken,
+                                refreshToken: refreshToken,
                                 clientID: clientID,
                                 scope: scope,
                                 clientCredential: clientCredential,
@@ -224,7 +224,7 @@ namespace SolviVan.OAuthClientLibrary
                         clientCredential = await _lowLevelAPI.GetClientCredential(
                             httpClient: httpClient,
                             cancellationToken: cancellationToken.Value,
-                            finalURLResult: finalURLResult,
+                            startAuthorisationCallbackResult: finalURLResult,
                             clientCredential: clientCredential,
                             clientID: clientID,
                             options: options).ConfigureAwait(false);
@@ -300,8 +300,8 @@ namespace SolviVan.OAuthClientLibrary
                                 "Validating initial interactive authorisation URI");
 
             var finalURLHelper = new FinalURLHelper(
-                existingCallbackRedirectURI: startAuthorisationAttemptResult.CallbackRedirectURI,
-                state: startAuthorisationAttemptResult.State);
+                callbackURI: startAuthorisationAttemptResult.CallbackRedirectURI,
+                expectedState: startAuthorisationAttemptResult.State);
 
             // The starting URI is checked against the callback before the browser opens, so an
             // attempt whose first URI already counts as final is dealt with here.
@@ -311,7 +311,7 @@ namespace SolviVan.OAuthClientLibrary
                     "Starting web browser");
 
             var finalURLResult = await _webBrowserOverride.Start(
-                initialURI: startAuthorisationAttemptResult.InteractiveAuthorisationUri,
+                initialURL: startAuthorisationAttemptResult.InteractiveAuthorisationUri,
                 finalURLHelper: finalURLHelper,
                 options: options,
                 cancellationToken: cancellationToken).ConfigureAwait(false);

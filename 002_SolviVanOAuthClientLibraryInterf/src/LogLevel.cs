@@ -5,6 +5,7 @@ namespace SolviVan.OAuthClientLibrary.Interfaces
     /// </summary>
     public enum LogLevel
     {
+        Debug,
         Info,
         Warning,
         Error

@@ -103,7 +103,7 @@ namespace SolviVan.OAuthClientLibrary.LowLevel
                 throw new ArgumentNullException("options");
             }
 
-            HttpClient httpClient = new HttpClient(this._httpClientHandler)
+            HttpClient httpClient = new HttpClient(this._httpClientHandler, false)
             {
                 Timeout = options.SolviVanConnectionTimeout
             };
@@ -353,7 +353,7 @@ namespace SolviVan.OAuthClientLibrary.LowLevel
                     { "redirect_uri", callbackRedirectURI.ToString() }
                 };
 
-                GetRefreshAccessTokenResult getAccessTokenResult = await this.PerformGetRefreshAccessToken(httpClient, cancellationToken, EndpointType.GetAccessTokenEndpoint, SolviVanLogCategoryName, getAccessTokenParameters, clientID, scope, clientCredential).ConfigureAwait(false);
+                GetRefreshAccessTokenResult getAccessTokenResult = await this.PerformGetRefreshAccessToken(httpClient, cancellationToken, EndpointType.GetAccessToken, SolviVanLogCategoryName, getAccessTokenParameters, clientID, scope, clientCredential).ConfigureAwait(false);
 
                 // The access token is stored before the refresh token. If the second store throws,
                 // the new access token is already saved.
@@ -469,7 +469,7 @@ namespace SolviVan.OAuthClientLibrary.LowLevel
                         { "scope", scope }
                     };
 
-                    GetRefreshAccessTokenResult refreshAccess = await this.PerformGetRefreshAccessToken(httpClient, cancellationToken, EndpointType.RefreshAccessTokenEndpoint, SolviVanLogCategoryName, refreshAccessTokenParameters, clientID, scope, clientCredential).ConfigureAwait(false);
+                    GetRefreshAccessTokenResult refreshAccess = await this.PerformGetRefreshAccessToken(httpClient, cancellationToken, EndpointType.RefreshAccessToken, SolviVanLogCategoryName, refreshAccessTokenParameters, clientID, scope, clientCredential).ConfigureAwait(false);
 
                     this._accessTokenStorageOverride.Store(clientID, scope, storagePartition, refreshAccess.AccessToken, options);
 
@@ -574,7 +574,7 @@ namespace SolviVan.OAuthClientLibrary.LowLevel
 
                 StartAuthorisationAttemptResult authorisationAttemptResult = new StartAuthorisationAttemptResult
                 {
-                    CallbackRedirectURI = this._endpointResolverOverride.ResolveEndpoint(EndpointType.AuthorisationCallbackEndpoint),
+                    CallbackRedirectURI = this._endpointResolverOverride.ResolveEndpoint(EndpointType.RedirectURI),
                     State = Guid.NewGuid().ToString()
                 };
 
@@ -590,7 +590,7 @@ namespace SolviVan.OAuthClientLibrary.LowLevel
                 this.AddDeviceIDParameter(startAuthorisationAttemptParameters);
                 this.AddStartAuthorisationAttemptOptionParameters(startAuthorisationAttemptParameters, options);
 
-                using (HttpResponseMessage response = await this.SendHTTPRequest(httpClient, cancellationToken, EndpointType.AuthorisationSendEndpoint, startAuthorisationAttemptParameters, HttpMethod.Get, clientID).ConfigureAwait(false))
+                using (HttpResponseMessage response = await this.SendHTTPRequest(httpClient, cancellationToken, EndpointType.StartAuthorisationAttempt, startAuthorisationAttemptParameters, HttpMethod.Get, clientID).ConfigureAwait(false))
                 {
                     // The service is expected to answer with a redirect to the interactive sign-in
                     // page. Any other status, including 200, is treated as an error.
@@ -678,8 +678,8 @@ namespace SolviVan.OAuthClientLibrary.LowLevel
                 startAuthorisationAttemptParameters.Add("email_template_name", options.EmailTemplateName);
             }
 
-            // The default mode DisplayOnNeed is not sent. Any other mode is sent by its enum name.
-            if (options.ForceCAPTCHADisplay != ForceCAPTCHADisplayMode.DisplayOnNeed)
+            // The default mode Off is not sent. Any other mode is sent by its enum name.
+            if (options.ForceCAPTCHADisplay != ForceCAPTCHADisplayMode.Off)
             {
                 startAuthorisationAttemptParameters.Add("force_captcha_display", options.ForceCAPTCHADisplay.ToString());
             }
@@ -730,7 +730,7 @@ namespace SolviVan.OAuthClientLibrary.LowLevel
 
                     // This request is authenticated with the existing credential if the caller has
                     // one; if not, it is sent without an Authorization header.
-                    using (HttpResponseMessage response = await this.SendHTTPRequest(httpClient, cancellationToken, EndpointType.AuthorisationCallbackClientCredentialEndpoint, clientCredentialRetrievalParameters, HttpMethod.Post, clientID, clientCredential).ConfigureAwait(false))
+                    using (HttpResponseMessage response = await this.SendHTTPRequest(httpClient, cancellationToken, EndpointType.GetClientCredential, clientCredentialRetrievalParameters, HttpMethod.Post, clientID, clientCredential).ConfigureAwait(false))
                     {
                         messageEmulator = await response.ParseJSONResponse<SolviVanGetClientCredentialResponse>().ConfigureAwait(false);
                     }

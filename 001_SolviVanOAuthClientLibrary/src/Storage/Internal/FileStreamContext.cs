@@ -44,8 +44,9 @@ namespace SolviVan.OAuthClientLibrary.Storage.Internal
             this.BaseDirectory = baseDirectory ?? string.Empty;
 
             // The separator is appended before combining so the client folder always ends up
-            // nested under the base directory.
-            if (!this.BaseDirectory.EndsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.OrdinalIgnoreCase))
+            // nested under the base directory; an empty base (isolated storage) stays empty so
+            // the client folder is relative to the store root.
+            if (this.BaseDirectory.Length > 0 && !this.BaseDirectory.EndsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.OrdinalIgnoreCase))
             {
                 this.BaseDirectory += Path.DirectorySeparatorChar;
             }

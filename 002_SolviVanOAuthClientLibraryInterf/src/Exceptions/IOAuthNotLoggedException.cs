@@ -1,0 +1,9 @@
+namespace SolviVan.OAuthClientLibrary.Interfaces.Exceptions
+{
+    /// <summary>
+    /// Marks an exception that is not logged as an error when it is processed.
+    /// </summary>
+    public interface IOAuthNotLoggedException
+    {
+    }
+}

@@ -90,7 +90,7 @@ namespace SolviVan.OAuthClientLibrary
             {
                 // If tokens are already stored, or no user interaction is needed, this completes
                 // and the result carries the authorisation result only.
-                result.AuthorisationResult = await api.Authorise(clientID, scope, options).ConfigureAwait(false);
+                result.AuthorisationResult = await api.Authorise(clientID, scope, options, cancellationToken).ConfigureAwait(false);
             }
             catch (Interfaces.Exceptions.OAuthRemoteUserInteractionRequiredException)
             {
@@ -122,7 +122,7 @@ namespace SolviVan.OAuthClientLibrary
 
             // clientID, scope and options should match those given to StartAuthorise, otherwise
             // the flow resumes against different stored state.
-            var result = await api.Authorise(clientID, scope, options).ConfigureAwait(false);
+            var result = await api.Authorise(clientID, scope, options, cancellationToken).ConfigureAwait(false);
 
             return result;
         }

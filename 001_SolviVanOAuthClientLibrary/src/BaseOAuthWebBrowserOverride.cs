@@ -68,17 +68,22 @@ namespace SolviVan.OAuthClientLibrary
 				// Store our temporary state variables
 				_finalURLHelper = finalURLHelper;
 				_options = options;
+				var resultPromise = new TaskCompletionSource<FinalURLResult>();
 				// CancellationToken.None can never be cancelled, so no registration is needed.
+				// The callback cancels this sign-in alone, on the thread pool: disposing the
+				// registration under the lock waits for a running callback, so a callback that
+				// waited for the lock on the cancelling thread would hang both threads.
 				if (cancellationToken != CancellationToken.None)
-					_cancellationTokenRegistration = cancellationToken.Register(() => CancelExisting());    // https://engineering.linkedin.com/blog/2016/01/csharp-async-await-gotcha--deadlocks-when-continuations-ar
-				_resultPromise = new TaskCompletionSource<FinalURLResult>();
+					_cancellationTokenRegistration = cancellationToken.Register(() => Task.Run(() => { lock (_lock) { if (_resultPromise == resultPromise) CancelExisting(); } }));    // https://engineering.linkedin.com/blog/2016/01/csharp-async-await-gotcha--deadlocks-when-continuations-ar
+				_resultPromise = resultPromise;
 
 				// Open at the end of this block since opening causes the URL to be loaded.
 				// In theory, this could cause the deadlock to occur very quickly (and, likely in the calling
 				// thread), thereby breaking the internal state.
 				OpenWebBrowser(initialURL, options);
 
-				return _resultPromise.Task;
+				// Opening may already have ended the sign-in and cleared _resultPromise.
+				return resultPromise.Task;
 			}
 		}
 

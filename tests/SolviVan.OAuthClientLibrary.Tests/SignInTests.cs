@@ -58,7 +58,7 @@ namespace SolviVan.OAuthClientLibrary.Tests
             return new DefaultOAuthEndpointResolver(new Uri(_baseURI), "", new Uri(_baseURI + "oauth/native"));
         }
 
-        private Task<AuthorisationResult> Authorise(TestWebBrowser browser, OAuthOptions options = null, CancellationToken? cancellationToken = null)
+        private Task<AuthorisationResult> Authorise(BaseOAuthWebBrowserOverride browser, OAuthOptions options = null, CancellationToken? cancellationToken = null)
         {
             return new OAuth(browser, endpointResolverOverride: Resolver(), persistentStorageLocation: _storageLocation).Authorise(_clientID, Scope, options, cancellationToken);
         }
@@ -181,6 +181,18 @@ namespace SolviVan.OAuthClientLibrary.Tests
         }
 
         [Fact]
+        public async Task TheAppCancellingAsTheUserClosesTheWindowEndsTheSignIn()
+        {
+            using (var cancellation = new CancellationTokenSource())
+            {
+                var signIn = Task.Run(() => Authorise(new ClosedWebBrowser(cancellation), cancellationToken: cancellation.Token));
+
+                Assert.Same(signIn, await Task.WhenAny(signIn, Task.Delay(10000)));
+                await Assert.ThrowsAsync<OAuthCancelledException>(() => signIn);
+            }
+        }
+
+        [Fact]
         public async Task ACodeThatTheServiceNeverIssuedGivesItsError()
         {
             var browser = new TestWebBrowser(url => Regex.Replace(url, "code=[^&]+", "code=never-issued"));
@@ -188,6 +200,32 @@ namespace SolviVan.OAuthClientLibrary.Tests
             var exception = await Assert.ThrowsAsync<OAuthSolviVanWebException>(() => Authorise(browser));
 
             Assert.Equal("invalid_grant", exception.Error);
+        }
+
+        /// <summary>
+        /// A window that the user closes as it opens, while the app cancels the sign-in on another
+        /// thread.
+        /// </summary>
+        private class ClosedWebBrowser : BaseOAuthWebBrowserOverride
+        {
+            private readonly CancellationTokenSource _cancellation;
+
+            public ClosedWebBrowser(CancellationTokenSource cancellation)
+            {
+                _cancellation = cancellation;
+            }
+
+            protected override void OpenWebBrowser(Uri initialURL, OAuthOptions options)
+            {
+                Task.Run(() => _cancellation.Cancel());
+                SpinWait.SpinUntil(() => _cancellation.IsCancellationRequested);
+                Thread.Sleep(200);
+                CancelExisting();
+            }
+
+            protected override void CloseWebBrowser(OAuthOptions options)
+            {
+            }
         }
     }
 }

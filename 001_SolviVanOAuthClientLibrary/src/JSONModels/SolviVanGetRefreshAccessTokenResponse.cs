@@ -71,12 +71,12 @@ namespace SolviVan.OAuthClientLibrary.JSONModels
         /// <summary>
         /// Number of seconds until the refresh token expires
         /// </summary>
-        [DataMember(Name = "refresh_token_expires_in")]
+        [DataMember(Name = "refresh_token_expires_in", EmitDefaultValue = false)]
         public int RefreshTokenExpiresInSeconds
         {
-            // Throws on a null RefreshTokenExpiry if the reply carried no
-            // refresh_token_expires_in.
-            get { return (int)RefreshTokenExpiry.ExpiresIn.TotalSeconds; }
+            // A reply without refresh_token_expires_in reads as 0, and so is left out again when
+            // serialised.
+            get { return RefreshTokenExpiry == null ? 0 : (int)RefreshTokenExpiry.ExpiresIn.TotalSeconds; }
             set
             {
                 // As with the access token, the refresh expiry is counted from the moment this

@@ -703,9 +703,7 @@ namespace SolviVan.OAuthClientLibrary.LowLevel
                 }
                 else if (startAuthorisationCallbackResult.AuthorisationCode == null)
                 {
-                    // This message is passed as the paramName argument, so the exception's
-                    // parameter name holds this text.
-                    throw new ArgumentNullException("StartAuthorisationCallbackResult.AuthorisationCode is not set", "startAuthorisationCallbackResult");
+                    throw new ArgumentNullException("startAuthorisationCallbackResult", "StartAuthorisationCallbackResult.AuthorisationCode is not set");
                 }
 
                 // Tidy up arguments

@@ -16,7 +16,7 @@ namespace SolviVan.OAuthClientLibrary
     /// </summary>
     public class OAuthClientService : IOAuthClientService
     {
-        private readonly IOAuthLowLevel _lowlevelAPI;
+        private readonly IOAuthLowLevel _lowLevelAPI;
 
         /// <summary>
         /// MAIN CONSTRUCTOR:
@@ -42,7 +42,7 @@ namespace SolviVan.OAuthClientLibrary
         /// <param name="lowLevelAPI"></param>
         public OAuthClientService(IOAuthLowLevel lowLevelAPI)
         {
-            _lowlevelAPI = lowLevelAPI;
+            _lowLevelAPI = lowLevelAPI;
         }
 
         /// <summary>
@@ -53,7 +53,7 @@ namespace SolviVan.OAuthClientLibrary
         [ExcludeFromCodeCoverage]
         protected virtual IOAuth CreateOAuthAPI(ServerWebBrowserOverride browserOverride)
         {
-            return new OAuth(browserOverride, _lowlevelAPI);
+            return new OAuth(browserOverride, _lowLevelAPI);
         }
 
         /// <summary>

@@ -515,7 +515,7 @@ namespace SolviVan.OAuthClientLibrary.LowLevel
         /// </summary>
         private async Task<GetRefreshAccessTokenResult> PerformGetRefreshAccessToken(HttpClient httpClient, CancellationToken cancellationToken, EndpointType endpointType, string logCategory, Dictionary<string, string> getRefreshAccessTokenParameters, string clientID, string requestedScope, ClientCredential clientCredential)
         {
-            SolviVanGetRefreshAccessTokenResponse sageGetAccessTokenResponse;
+            SolviVanGetRefreshAccessTokenResponse getRefreshAccessTokenResponse;
 
             using (HttpResponseMessage response = await this.SendHTTPRequest(
                 httpClient,
@@ -527,16 +527,16 @@ namespace SolviVan.OAuthClientLibrary.LowLevel
                 clientCredential
             ).ConfigureAwait(false))
             {
-                sageGetAccessTokenResponse = await response.ParseJSONResponse<SolviVanGetRefreshAccessTokenResponse>().ConfigureAwait(false);
+                getRefreshAccessTokenResponse = await response.ParseJSONResponse<SolviVanGetRefreshAccessTokenResponse>().ConfigureAwait(false);
             }
 
-            this.Log(logCategory, LogLevel.Debug, "Received access token: Access Token Expiry = {0}, Refresh Token Obtained = {1}", sageGetAccessTokenResponse.Expiry, !string.IsNullOrWhiteSpace(sageGetAccessTokenResponse.RefreshToken) ? "Yes" : "No");
+            this.Log(logCategory, LogLevel.Debug, "Received access token: Access Token Expiry = {0}, Refresh Token Obtained = {1}", getRefreshAccessTokenResponse.Expiry, !string.IsNullOrWhiteSpace(getRefreshAccessTokenResponse.RefreshToken) ? "Yes" : "No");
 
             return new GetRefreshAccessTokenResult
             {
-                RetrievedScope = string.IsNullOrWhiteSpace(sageGetAccessTokenResponse.Scope) ? requestedScope : sageGetAccessTokenResponse.Scope,
-                AccessToken = sageGetAccessTokenResponse.GetAccessToken(),
-                RefreshToken = sageGetAccessTokenResponse.GetRefreshToken()
+                RetrievedScope = string.IsNullOrWhiteSpace(getRefreshAccessTokenResponse.Scope) ? requestedScope : getRefreshAccessTokenResponse.Scope,
+                AccessToken = getRefreshAccessTokenResponse.GetAccessToken(),
+                RefreshToken = getRefreshAccessTokenResponse.GetRefreshToken()
             };
         }
 
@@ -724,17 +724,17 @@ namespace SolviVan.OAuthClientLibrary.LowLevel
                         { "clientutctime", string.Empty }
                     };
 
-                    SolviVanGetClientCredentialResponse messageEmulator;
+                    SolviVanGetClientCredentialResponse getClientCredentialResponse;
 
                     // This request is authenticated with the existing credential if the caller has
                     // one; if not, it is sent without an Authorization header.
                     using (HttpResponseMessage response = await this.SendHTTPRequest(httpClient, cancellationToken, EndpointType.GetClientCredential, clientCredentialRetrievalParameters, HttpMethod.Post, clientID, clientCredential).ConfigureAwait(false))
                     {
-                        messageEmulator = await response.ParseJSONResponse<SolviVanGetClientCredentialResponse>().ConfigureAwait(false);
+                        getClientCredentialResponse = await response.ParseJSONResponse<SolviVanGetClientCredentialResponse>().ConfigureAwait(false);
                     }
 
-                    SecureString clientCredentialSecretKey = messageEmulator.GetEmbeddedSecretKey();
-                    SecureString instanceID = messageEmulator.GetInstanceID();
+                    SecureString clientCredentialSecretKey = getClientCredentialResponse.GetEmbeddedSecretKey();
+                    SecureString instanceID = getClientCredentialResponse.GetInstanceID();
 
                     this.Log(SolviVanLogCategoryName, LogLevel.Debug, "New client credential obtained");
 

@@ -127,10 +127,10 @@ namespace SolviVan.OAuthClientLibrary.Storage.Internal
                         }
                     }
 
-                    var unprotectedBytes = outputStream.ToArray();
+                    var protectedBytes = outputStream.ToArray();
                     // Only the same Windows user with the same entropy (the client ID) can
                     // unprotect this; otherwise CryptographicException is thrown.
-                    var decrypted = ProtectedData.Unprotect(unprotectedBytes, Encoding.UTF8.GetBytes(entropy), DataProtectionScope.CurrentUser);
+                    var decrypted = ProtectedData.Unprotect(protectedBytes, Encoding.UTF8.GetBytes(entropy), DataProtectionScope.CurrentUser);
                     var xmlData = Encoding.UTF8.GetString(decrypted);
 
                     var document = new XmlDocument();

@@ -60,7 +60,7 @@ namespace SolviVan.OAuthClientLibrary
             var isCallback = StringComparer.OrdinalIgnoreCase.Equals(uri.GetLeftPart(UriPartial.Path), _callbackURI.GetLeftPart(UriPartial.Path));
             // "/error/" must appear after position zero, which any absolute URI satisfies; the
             // callback always takes precedence.
-            var isErrorPage = !isCallback && uri.AbsoluteUri.IndexOf(@"/error/", StringComparison.OrdinalIgnoreCase) > 0;
+            var isErrorPage = !isCallback && uri.AbsoluteUri.IndexOf(OAuthConstants.StartAuthorisationRedirectURIErrorPattern, StringComparison.OrdinalIgnoreCase) > 0;
 
             if (isCallback || isErrorPage)
             {
@@ -78,16 +78,16 @@ namespace SolviVan.OAuthClientLibrary
                 }
 
                 var serverResponse = HttpUtility.ParseQueryString(uri.Query);
-                var errorMessage = serverResponse["error"];
+                var errorMessage = serverResponse[OAuthConstants.StartAuthorisationRedirectURIQueryKeyError];
                 if (!string.IsNullOrWhiteSpace(errorMessage))
                 {
-                    var errorDescription = serverResponse["error_description"];
+                    var errorDescription = serverResponse[OAuthConstants.StartAuthorisationRedirectURIQueryKeyErrorDescription];
                     throw new OAuthSolviVanWebException("Authorisation error", errorMessage, errorDescription);
                 }
 
                 if (isCallback)
                 {
-                    var receivedState = serverResponse["state"];
+                    var receivedState = serverResponse[OAuthConstants.StartAuthorisationRedirectURIQueryKeyState];
                     // The state is checked only when one was expected; a blank expected state
                     // accepts any received state.
                     if (!string.IsNullOrWhiteSpace(_expectedState) && _expectedState != receivedState)
@@ -100,7 +100,7 @@ namespace SolviVan.OAuthClientLibrary
                     {
                         bool credentialRequest = false;
                         // A missing or unparsable "cred" value leaves credentialRequest false.
-                        bool.TryParse(serverResponse["cred"], out credentialRequest);
+                        bool.TryParse(serverResponse[OAuthConstants.StartAuthorisationRedirectURIQueryKeyRequestClientCredential], out credentialRequest);
                         return new FinalURLResult(code.ToSecureString(), credentialRequest);
                     }
                 }

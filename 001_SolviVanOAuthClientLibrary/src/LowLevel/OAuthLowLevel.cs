@@ -108,7 +108,7 @@ namespace SolviVan.OAuthClientLibrary.LowLevel
                 Timeout = options.SolviVanConnectionTimeout
             };
 
-            httpClient.DefaultRequestHeaders.Add("X-SolviVanClientLibraryVersion", OAuthConstants.SolviVanClientLibraryVersionHeaderValue);
+            httpClient.DefaultRequestHeaders.Add(OAuthConstants.SolviVanClientLibraryVersionHeaderName, OAuthConstants.SolviVanClientLibraryVersionHeaderValue);
 
             if (!string.IsNullOrWhiteSpace(options.UserAgent))
             {
@@ -348,7 +348,7 @@ namespace SolviVan.OAuthClientLibrary.LowLevel
 
                 Dictionary<string, string> getAccessTokenParameters = new Dictionary<string, string>
                 {
-                    { "grant_type", "authorization_code" },
+                    { "grant_type", OAuthConstants.GetAccessTokenGrantType },
                     { "code", authorisationCode.FromSecureString() },
                     { "redirect_uri", callbackRedirectURI.ToString() }
                 };
@@ -464,7 +464,7 @@ namespace SolviVan.OAuthClientLibrary.LowLevel
 
                     Dictionary<string, string> refreshAccessTokenParameters = new Dictionary<string, string>()
                     {
-                        { "grant_type", "refresh_token" },
+                        { "grant_type", OAuthConstants.RefreshAccessTokenGrantType },
                         { "refresh_token", refreshToken.RAWToken.FromSecureString() },
                         { "scope", scope }
                     };
@@ -580,7 +580,7 @@ namespace SolviVan.OAuthClientLibrary.LowLevel
 
                 Dictionary<string, string> startAuthorisationAttemptParameters = new Dictionary<string, string>()
                 {
-                    { "response_type", "code" },
+                    { "response_type", OAuthConstants.StartAuthorisationResponseType },
                     { "client_id", clientID },
                     { "redirect_uri", authorisationAttemptResult.CallbackRedirectURI.ToString() },
                     { "scope", scope },
@@ -718,7 +718,7 @@ namespace SolviVan.OAuthClientLibrary.LowLevel
                     Dictionary<string, string> clientCredentialRetrievalParameters = new Dictionary<string, string>
                     {
                         { "code", startAuthorisationCallbackResult.AuthorisationCode.FromSecureString() },
-                        { "format", "secretkey" },
+                        { "format", OAuthConstants.GetClientCredentialFormat },
                         { "devicename", options.DeviceName },
                         { "password", string.Empty },
                         { "clientutctime", string.Empty }

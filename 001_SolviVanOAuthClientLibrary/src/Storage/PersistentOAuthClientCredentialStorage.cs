@@ -110,13 +110,13 @@ namespace SolviVan.OAuthClientLibrary.Storage
         {
             // These file names are what existing stores are read by; changing them orphans saved
             // credentials.
-            return "cc.oa.sid";
+            return EncryptedFileStorage.ClientCredentialFileName;
         }
 
         [ExcludeFromCodeCoverage]
         protected virtual string GetInstanceIDFileName()
         {
-            return "ii.oa.sid";
+            return EncryptedFileStorage.InstanceIDFileName;
         }
     }
 }

@@ -129,7 +129,7 @@ namespace SolviVan.OAuthClientLibrary.Storage
         [ExcludeFromCodeCoverage]
         protected virtual string GetRefreshTokenFileName(string storageKeyHash)
         {
-	    return String.Format("rt-{0}.oa.sid", storageKeyHash);
+	    return String.Format(EncryptedFileStorage.RefreshTokenFileName, storageKeyHash);
         }
     }
 }

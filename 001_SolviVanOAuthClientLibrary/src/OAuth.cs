@@ -110,7 +110,7 @@ namespace SolviVan.OAuthClientLibrary
                 var key = clientID + ":" + scope + ":" + storagePartition;
                 // Cancelling the token abandons only the wait for the lock, so a cancelled caller
                 // can stop before it ever gets the lock.
-                using (await _keyedAsyncLock.LockAsync(key).WithCancellation((CancellationToken)cancellationToken).ConfigureAwait(false))
+                using (await _keyedAsyncLock.LockAsync(key).WithCancellation(cancellationToken.Value).ConfigureAwait(false))
                 {
                     Token accessToken = null;
                     Token refreshToken = null;
@@ -231,7 +231,7 @@ namespace SolviVan.OAuthClientLibrary
 
                         // The redirect URI must be the same one used to start the attempt, so it
                         // is taken from startAuthorisationAttemptResult.
-                        var accessTokenFinalResult = await _lowLevelAPI.GetAccessToken(
+                        return await _lowLevelAPI.GetAccessToken(
                             httpClient: httpClient,
                             cancellationToken: cancellationToken.Value,
                             authorisationCode: finalURLResult.AuthorisationCode,
@@ -241,8 +241,6 @@ namespace SolviVan.OAuthClientLibrary
                             clientCredential: clientCredential,
                             storagePartition: storagePartition,
                             options: options).ConfigureAwait(false);
-
-                        return accessTokenFinalResult;
                     }
                 }
             }
@@ -274,12 +272,10 @@ namespace SolviVan.OAuthClientLibrary
         {
             // This blocks on .Result, so failures arrive wrapped in an AggregateException.
             // Cancellation is not available through this overload.
-            var result = Authorise(
+            return Authorise(
                 clientID: clientID,
                 scope: scope,
                 options: options).Result;
-
-            return result;
         }
 
         /// <summary>

@@ -122,9 +122,7 @@ namespace SolviVan.OAuthClientLibrary
 
             // clientID, scope and options should match those given to StartAuthorise, otherwise
             // the flow resumes against different stored state.
-            var result = await api.Authorise(clientID, scope, options, cancellationToken).ConfigureAwait(false);
-
-            return result;
+            return await api.Authorise(clientID, scope, options, cancellationToken).ConfigureAwait(false);
         }
     }
 }

@@ -90,7 +90,7 @@ namespace SolviVan.OAuthClientLibrary.Storage.Internal
         {
             var target = this.ResolveTarget(path);
             return _useIsolatedStorage
-                ? (FileStream)(new IsolatedStorageFileStream(target, FileMode.Open, FileAccess.Read, _isolatedStorageFile))
+                ? (new IsolatedStorageFileStream(target, FileMode.Open, FileAccess.Read, _isolatedStorageFile))
                 : (new FileStream(target, FileMode.Open, FileAccess.Read));
         }
 
@@ -110,7 +110,7 @@ namespace SolviVan.OAuthClientLibrary.Storage.Internal
             var target = this.ResolveTarget(path);
             var fileMode = overwrite ? FileMode.Create : FileMode.CreateNew;
             return _useIsolatedStorage
-                ? (FileStream)(new IsolatedStorageFileStream(target, fileMode, FileAccess.ReadWrite, _isolatedStorageFile))
+                ? (new IsolatedStorageFileStream(target, fileMode, FileAccess.ReadWrite, _isolatedStorageFile))
                 : (new FileStream(target, fileMode, FileAccess.ReadWrite));
         }
 

@@ -115,8 +115,8 @@ namespace SolviVan.OAuthClientLibrary.JSONModels
         /// <returns>Populated <see cref="Token"/> object, or null if refresh token isn't set</returns>
         public Token GetRefreshToken()
         {
-            // If refresh_token is present but its expiry field is not, the Token gets a null
-            // expiry, which the storage's HasExpired check would then dereference.
+            // If refresh_token is present but its expiry field is not, the Token constructor
+            // throws ArgumentNullException for the missing expiry.
             return string.IsNullOrWhiteSpace(RefreshToken) ? null : new Token(RefreshToken.ToSecureString(), RefreshTokenExpiry);
         }
     }

@@ -58,8 +58,8 @@ namespace SolviVan.OAuthClientLibrary.Interfaces.Exceptions
         {
             base.GetObjectData(info, context);
 
-            // Only Error and ErrorDescription are written here; no deserialising constructor is
-            // shown that reads them back.
+            // Only Error and ErrorDescription are written here; no deserialising constructor
+            // reads them back.
             info.AddValue("Error", Error);
             info.AddValue("ErrorDescription", ErrorDescription);
         }

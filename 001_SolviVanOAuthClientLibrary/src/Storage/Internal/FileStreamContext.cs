@@ -52,7 +52,7 @@ namespace SolviVan.OAuthClientLibrary.Storage.Internal
             }
 
             // The folder name is derived from the SHA1 of the client ID, so clients never share
-            // files or keys; the 12 passed here presumably limits its length.
+            // files or keys; the 12 passed here limits it to 12 characters.
             _clientHash = clientID.GetSHA1(true, 12);
             this.BaseDirectory = Path.Combine(this.BaseDirectory, _clientHash + Path.DirectorySeparatorChar);
 
